@@ -1,0 +1,162 @@
+using System;
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
+using System.ComponentModel.Composition.Primitives;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+
+namespace Velrano.CommonUtilities.ComponentModel
+{
+    /// <summary>
+    /// コンポーネントコンテナの管理クラス
+    /// </summary>
+    public  class CompositionContainerManager : IDisposable
+    {
+        /// <summary>
+        /// Message text for parts that carry Export attributes.
+        /// </summary>
+        const string TypeHasExport = "Cannot call SatisfyImports on an object of type '{0}' because it is marked one or more ExportAttributes.";
+
+        /// <summary>
+        /// コンポーネントコンテナ
+        /// </summary>
+        private readonly CompositionContainer container;
+
+        private bool disposedValue = false;
+
+        /// <summary>
+        /// Weak tracking, so remembering a composed object does not keep it alive.
+        /// </summary>
+        private readonly WeakCollection importedList = new WeakCollection();
+
+        public CompositionContainerManager()
+        {
+            var catalog = new AggregateCatalog();
+
+            // The entry assembly can be null under some hosts; this library's assembly is used
+            // instead.
+            var entry = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
+            var directory = Path.GetDirectoryName(entry.Location);
+
+            catalog.Catalogs.Add(new AssemblyCatalog(entry));
+            // Every assembly in that directory also contributes exports.
+            catalog.Catalogs.Add(new DirectoryCatalog(directory));
+
+            // true makes the container thread-safe.
+            this.container = new CompositionContainer(catalog, true);
+        }
+
+        public CompositionContainerManager(ComposablePartCatalog catalog)
+        {
+            this.container = new CompositionContainer(catalog, true);
+        }
+
+        /// <summary>
+        /// コンポーネントのインポートを行います。
+        /// </summary>
+        /// <param name="attributedPart">コンポーネントに依存するオブジェクト</param>
+        public void SatisfyImports(object attributedPart)
+        {
+            attributedPart = attributedPart ?? throw new ArgumentNullException(nameof(attributedPart));
+
+            // Each object is composed only once; repeated calls return early.
+            if (this.AreImportsAlreadySatisfied(attributedPart))
+            {
+                return;
+            }
+
+            // ComponseablePartに変換されていない場合，？変換してインポート処理
+            AttributedModelServices.AddPart(new CompositionBatch(), attributedPart);
+            AttributedModelServices.SatisfyImportsOnce(this.container, attributedPart);
+        }
+
+        #region IDisposable Support
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// デストラクタ
+        /// </summary>
+        protected virtual void Dispose(bool disposing)
+        {
+            if (this.disposedValue)
+            {
+                return;
+            }
+
+            if (disposing)
+            {
+                try
+                {
+                    this.container.Dispose();
+                }
+                catch
+                {
+                }
+                this.importedList.Clear();
+            }
+
+            this.disposedValue = true;
+        }
+
+        #endregion
+
+        private bool AreImportsAlreadySatisfied(object attributedPart)
+        {
+            lock (this.importedList)
+            {
+                // Collected entries are dropped before the lookup.
+                this.importedList.Purge();
+                if (this.importedList.Contains(attributedPart))
+                {
+                    return true;
+                }
+                this.importedList.Add(attributedPart);
+            }
+
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// 共通で使用するコンポーネントコンテナを扱う静的クラス
+    /// </summary>
+    public static class GlobalCompositionContainerManager
+    {
+        static CompositionContainerManager globalContainerManager;
+
+        /// <summary>
+        /// コンポーネントのインポートを行います。
+        /// </summary>
+        /// <param name="attributedPart">コンポーネントに依存するオブジェクト</param>
+        public static void SatisfyImports(object attributedPart)
+        {
+            // The container is created lazily on first use; after DisposeContainer the next call
+            // creates a new one.
+            var container = GlobalContainerMaanger();
+            container?.SatisfyImports(attributedPart);
+        }
+
+        /// <summary>
+        /// グローバルで扱うコンポーネントコンテナを破棄します
+        /// </summary>
+        public static void DisposeContainer()
+        {
+            globalContainerManager?.Dispose();
+            globalContainerManager = null;
+        }
+
+        private static CompositionContainerManager GlobalContainerMaanger()
+        {
+            if (globalContainerManager == null)
+            {
+                globalContainerManager = new CompositionContainerManager();
+            }
+            return globalContainerManager;
+        }
+    }
+}
