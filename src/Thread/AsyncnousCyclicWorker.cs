@@ -241,17 +241,12 @@ namespace Velrano.CommonUtilities.Thread
         /// </summary>
         private void UpdateActions()
         {
-            this.exclusingActionHelper.LockForRead(() =>
-            {
-                // The actions list is changed here under the read lock; the cycle thread is its
-                // only user.
-                this.actions.AddRange(this.registrationWaitings);
-                this.actions.RemoveAll(item => this.unrgsitrationWaitings.Contains(item.Id));
-            });
-
-            // A registration added between the two locks is cleared here without being applied.
             this.exclusingActionHelper.LockForWrite(() =>
             {
+                // The actions list, which only the cycle thread uses, is changed under the same
+                // write lock that clears the waiting lists, so nothing queued meanwhile is lost.
+                this.actions.AddRange(this.registrationWaitings);
+                this.actions.RemoveAll(item => this.unrgsitrationWaitings.Contains(item.Id));
                 this.registrationWaitings.Clear();
                 this.unrgsitrationWaitings.Clear();
             });

@@ -234,17 +234,12 @@ namespace Velrano.CommonUtilities.Thread
         /// </summary>
         private void UpdateActions()
         {
-            this.exclusingActionHelper.LockForRead(() =>
-            {
-                // The registration lists are read under the read lock while the cycle thread alone
-                // changes actions.
-                this.actions.AddRange(this.registrationWaitings);
-                this.actions.RemoveAll(item => this.unrgsitrationWaitings.Contains(item.Id));
-            });
-
-            // Anything queued between the read and this clear is dropped without being applied.
             this.exclusingActionHelper.LockForWrite(() =>
             {
+                // The registration lists are applied and cleared under one write lock, so nothing
+                // queued meanwhile is lost; the cycle thread alone changes actions.
+                this.actions.AddRange(this.registrationWaitings);
+                this.actions.RemoveAll(item => this.unrgsitrationWaitings.Contains(item.Id));
                 this.registrationWaitings.Clear();
                 this.unrgsitrationWaitings.Clear();
             });
