@@ -35,15 +35,15 @@ namespace Velrano.CommonUtilities.Net
                     }
                     else
                     {
-                        throw new ArgumentException("Invalid query string. Missing key/value pair. [Query=" + url.Query + "]");
+                        throw new ArgumentException("Invalid query string. Missing key/value pair. [Query=" + url.Query + "]", nameof(url));
                     }
                 }
             }
-            catch (ArgumentException e)
+            catch (ArgumentException e) when (e.ParamName != nameof(url))
             {
-                // This catch also catches the "missing pair" exception raised above, so every
-                // failure is reported as a duplicate. Its InnerException is usually null.
-                throw new ArgumentException("Query parameter is duplicated", e.InnerException);
+                // Only the dictionary's duplicate key lands here; the "missing pair" exception
+                // raised above names url and passes through with its own message.
+                throw new ArgumentException("Query parameter is duplicated", e);
             }
 
             return query;
