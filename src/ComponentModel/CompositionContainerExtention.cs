@@ -3,6 +3,7 @@ using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.ComponentModel.Composition.Primitives;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 
@@ -39,9 +40,13 @@ namespace Velrano.CommonUtilities.ComponentModel
             var entry = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
             var directory = Path.GetDirectoryName(entry.Location);
 
-            catalog.Catalogs.Add(new AssemblyCatalog(entry));
             // Every assembly in that directory also contributes exports.
-            catalog.Catalogs.Add(new DirectoryCatalog(directory));
+            var directoryCatalog = new DirectoryCatalog(directory);
+            // The entry assembly is added on its own only when the directory catalog has not
+            // loaded its file already (an .exe entry), so its exports are never found twice.
+            if (!directoryCatalog.LoadedFiles.Contains(entry.Location, StringComparer.OrdinalIgnoreCase))
+                catalog.Catalogs.Add(new AssemblyCatalog(entry));
+            catalog.Catalogs.Add(directoryCatalog);
 
             // true makes the container thread-safe.
             this.container = new CompositionContainer(catalog, true);
