@@ -85,7 +85,8 @@ namespace Velrano.CommonUtilities.ComponentModel.Abstract
                 return;
 
             KeyValuePair<WeakReference<TSource>, List<WeakReference<IWeakEventReceiver<TEventArgs>>>> pair = GetKeyValuePair(source);
-            foreach (var listenerReference in pair.Value)
+            // A copy is walked, so a receiver may add or remove receivers from its handler.
+            foreach (var listenerReference in pair.Value.ToList())
             {
                 // A receiver collected since the last cleanup yields null and is skipped.
                 listenerReference.Target()?.ReceiveEvent(sender, eventArgs);
@@ -105,7 +106,10 @@ namespace Velrano.CommonUtilities.ComponentModel.Abstract
 
                 foreach (KeyValuePair<WeakReference<TSource>, List<WeakReference<IWeakEventReceiver<TEventArgs>>>> item in ListenerMap)
                 {
-                    item.Value.RemoveAll((WeakReference<IWeakEventReceiver<TEventArgs>> listener) => !listener.IsAlive());
+                    // A live source whose receivers were all collected is unhooked, so the next
+                    // receiver hooks it once.
+                    if (item.Value.RemoveAll((WeakReference<IWeakEventReceiver<TEventArgs>> listener) => !listener.IsAlive()) > 0 && item.Value.Count == 0 && item.Key.TryGetTarget(out TSource liveSource))
+                        UnregisterEvent(liveSource);
                 }
             });
         }
