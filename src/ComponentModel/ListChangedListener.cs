@@ -10,9 +10,9 @@ namespace Velrano.CommonUtilities.ComponentModel
     /// NonShared: each import creates a new listener.
     /// </summary>
     [PartCreationPolicy(CreationPolicy.NonShared)]
-    [Export(typeof(WeakEventListener<INotifyCollectionChanged, NotifyCollectionChangedEventArgs>))]
+    [Export(typeof(WeakEventListener<IBindingList, ListChangedEventArgs>))]
     [Export]
-    [Export(typeof(Design.Velrano.ComponentModal.IWeakEventListener<INotifyCollectionChanged, NotifyCollectionChangedEventArgs>))]
+    [Export(typeof(Design.Velrano.ComponentModal.IWeakEventListener<IBindingList, ListChangedEventArgs>))]
     public class ListChangedListener : WeakEventListener<IBindingList, ListChangedEventArgs>
     {
         public ListChangedListener(IBindingList source)

@@ -1,7 +1,12 @@
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
+using System.Linq;
+using System.Runtime.CompilerServices;
 using Velrano.CommonUtilities.ComponentModel;
 using Xunit;
 
@@ -10,6 +15,9 @@ namespace Velrano.CommonUtilities.Tests
     [Collection("Composition")]
     public class ListenerTests
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void StartAndDropListener(Person person) => new PropertyChangedListener(person).Start();
+
         [Fact]
         public void PropertyChangedListener_CallsHandlersBetweenStartAndStop()
         {
@@ -61,6 +69,29 @@ namespace Velrano.CommonUtilities.Tests
         }
 
         [Fact]
+        public void SharedManager_HooksASourceOnceAfterItsReceiversAreCollectedAndLetsAHandlerStopItsListener()
+        {
+            var person = new Person();
+            StartAndDropListener(person);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            int count = 0, stopping = 0;
+            var listener = new PropertyChangedListener(person);
+            listener.AddHandler((sender, e) => count++);
+            listener.Start();
+            var selfStopping = new PropertyChangedListener(person);
+            selfStopping.AddHandler((sender, e) => { stopping++; selfStopping.Stop(); });
+            selfStopping.Start();
+
+            person.Age = 1;
+            person.Age = 2;
+
+            Assert.Equal(2, count);
+            Assert.Equal(1, stopping);
+        }
+
+        [Fact]
         public void CollectionChangedListener_FiltersOnTheChangeAction()
         {
             var items = new ObservableCollection<int>();
@@ -93,6 +124,8 @@ namespace Velrano.CommonUtilities.Tests
             items.Add("c");
 
             Assert.Equal(new[] { 0, 0 }, added);
+            var contracts = new TypeCatalog(typeof(ListChangedListener)).Parts.Single().ExportDefinitions.Select(export => export.ContractName);
+            Assert.Contains(AttributedModelServices.GetContractName(typeof(Design.Velrano.ComponentModal.IWeakEventListener<IBindingList, ListChangedEventArgs>)), contracts);
         }
     }
 }
