@@ -25,7 +25,7 @@ namespace Velrano.CommonUtilities.IO
             // Disposing the reader also disposes the caller's stream.
             using (var reader = new StreamReader(stream))
             {
-                return await SplitToCsvDataAsync(reader, allowDifferentColumnCount, token);
+                return await SplitToCsvDataAsync(reader, allowDifferentColumnCount, token).ConfigureAwait(false);
             }
         }
 
