@@ -84,6 +84,8 @@ namespace Velrano.CommonUtilities.Tests
             var errors = new ConcurrentQueue<Exception>();
             using (var listener = new AsyncnousTcpListener<UpperCaseMaker>(endPoint, new UpperCaseMaker()))
             {
+                bool failConnect = false;
+                listener.OnConnected += (sender, e) => { if (failConnect) throw new InvalidOperationException("handler failed"); };
                 listener.OnReceived += (sender, e) => received.Enqueue(Text(e.ReceivedData));
                 listener.OnCommunicationError += (sender, e) => errors.Enqueue(e.Exception);
                 listener.StartListening();
@@ -106,8 +108,41 @@ namespace Velrano.CommonUtilities.Tests
                     await client.ConnectAsync(endPoint);
                     Assert.Equal("AGAIN", await RequestAsync(client.GetStream(), "again"));
                 }
+
+                failConnect = true;
+                using (var client = new TcpClient())
+                {
+                    await client.ConnectAsync(endPoint);
+                    Assert.Equal(string.Empty, await ReadAsync(client.GetStream(), 1));
+                }
+                failConnect = false;
+                Assert.Equal("handler failed", errors.Last().Message);
+                using (var client = new TcpClient())
+                {
+                    await client.ConnectAsync(endPoint);
+                    Assert.Equal("LAST", await RequestAsync(client.GetStream(), "last"));
+                }
                 listener.StopListening();
             }
+        }
+
+        [Fact]
+        public async Task TcpListener_FreesItsPortOnStopAfterItsLoopHasEnded()
+        {
+            var endPoint = new IPEndPoint(IPAddress.Loopback, PortGetter.GetAvailableTcpPort());
+            var listener = new AsyncnousTcpListener<UpperCaseMaker>(endPoint, new UpperCaseMaker());
+            listener.OnConnected += (sender, e) => throw new InvalidOperationException("handler failed");
+            listener.OnCommunicationError += (sender, e) => throw e.Exception;
+            listener.StartListening();
+            using (var client = new TcpClient())
+                await client.ConnectAsync(endPoint);
+            Assert.True(Wait.Until(() => !listener.IsRunning));
+
+            listener.StopListening();
+
+            var next = new TcpListener(endPoint);
+            next.Start();
+            next.Stop();
         }
 
         [Fact]

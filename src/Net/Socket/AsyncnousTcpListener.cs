@@ -99,22 +99,32 @@ namespace Velrano.CommonUtilities.Net.Socket
                     }
                 });
             this.tcpListener.Start();
-            // This loop has no try block, so any accept failure, including the one caused by Stop,
-            // ends the task. OnConnected handler exceptions end it as well.
+            // Only the failure caused by Stop ends the task. A failed accept or a throwing
+            // OnConnected handler is reported, drops that client, and the loop goes on.
             this.listenerTask = Task.Run(async () =>
             {
                 while (true)
                 {
                     this.listenerCancllationTokenSource.Token.ThrowIfCancellationRequested();
 
-                    var client = await this.tcpListener.AcceptTcpClientAsync().ConfigureAwait(false);
-                    // The endpoints are read before ListenAsync starts, because they cannot be
-                    // read once the client has been disposed.
-                    var connectedEventArgs = new ConnectedEventArgs((IPEndPoint)client.Client.LocalEndPoint, (IPEndPoint)client.Client.RemoteEndPoint);
-                    // connectedの実態を接続側のポートに変更（localEndPoint.Portは可変でないので...）。
-                    this.OnConnected(this, connectedEventArgs);
-                    // Note: 接続元クライアント毎に応答を投げる。
-                    this.ListenAsync(client, this.listenerCancllationTokenSource.Token).ConfigureAwait(false);
+                    TcpClient client = null;
+                    try
+                    {
+                        client = await this.tcpListener.AcceptTcpClientAsync().ConfigureAwait(false);
+                        // The endpoints are read before ListenAsync starts, because they cannot be
+                        // read once the client has been disposed.
+                        var connectedEventArgs = new ConnectedEventArgs((IPEndPoint)client.Client.LocalEndPoint, (IPEndPoint)client.Client.RemoteEndPoint);
+                        // connectedの実態を接続側のポートに変更（localEndPoint.Portは可変でないので...）。
+                        this.OnConnected(this, connectedEventArgs);
+                        // Note: 接続元クライアント毎に応答を投げる。
+                        this.ListenAsync(client, this.listenerCancllationTokenSource.Token).ConfigureAwait(false);
+                    }
+                    catch (Exception e) when (!this.listenerCancllationTokenSource.Token.IsCancellationRequested)
+                    {
+                        if (client != null)
+                            this.SafeDisposeClient(client);
+                        this.OnCommunicationError(this, new ExceptionEventArgs(e));
+                    }
                 }
             }, this.listenerCancllationTokenSource.Token);
         }
@@ -124,7 +134,8 @@ namespace Velrano.CommonUtilities.Net.Socket
         /// </summary>
         public void StopListening()
         {
-            if (!this.IsRunning)
+            // A loop that has ended on its own is still cleaned up, so its port is freed.
+            if (this.listenerTask == null)
             {
                 return;
             }
@@ -160,7 +171,9 @@ namespace Velrano.CommonUtilities.Net.Socket
             IPEndPoint remoteEndPoint = (IPEndPoint)client.Client.RemoteEndPoint;
             // Cancelling the listener's token closes every open client, which aborts any read that
             // is still pending.
-            token.Register(
+            // The registration is released once the connection ends, so a closed client is not
+            // held until the listener stops.
+            var registration = token.Register(
                 () =>
                 {
                     SafeDisposeClient(client);
@@ -192,6 +205,7 @@ namespace Velrano.CommonUtilities.Net.Socket
                 }
                 this.SafeDisposeClient(client);
             }, token).ConfigureAwait(false);
+            registration.Dispose();
         }
         private async Task<bool> ReceiveAndSendAsync(NetworkStream stream, IPEndPoint remoteEndPoint, CancellationToken token = default)
         {
