@@ -168,6 +168,9 @@ namespace Velrano.CommonUtilities.Tests
                 listener.StopListening();
                 Assert.False(listener.IsRunning);
             }
+
+            new AsyncnousUdpListener<UpperCaseMaker>(endPoint, new UpperCaseMaker()).Dispose();
+            using (new UdpClient(endPoint)) { }
         }
 
         [Fact]

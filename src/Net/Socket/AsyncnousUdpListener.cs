@@ -179,11 +179,11 @@ namespace Velrano.CommonUtilities.Net.Socket
                             // ignore
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!token.IsCancellationRequested)
                     {
                         // A failure in one iteration is reported and the loop continues; remote is
-                        // still null if the error came before a datagram arrived. The loop ends
-                        // only at the cancellation check at the top.
+                        // still null if the error came before a datagram arrived. The failure
+                        // caused by StopListening is not reported and ends the loop.
                         try
                         {
                             this.OnCommunicationError?.Invoke(this,
@@ -206,8 +206,10 @@ namespace Velrano.CommonUtilities.Net.Socket
                 return;
             }
 
-            // Runs on the finalizer path too, where disposing is false.
+            // Runs on the finalizer path too, where disposing is false. The client bound in the
+            // constructor is closed as well, in case the listener was never started.
             this.StopListening();
+            this.SafeCloseClient();
 
             this.disposed = true;
         }
