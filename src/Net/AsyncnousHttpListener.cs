@@ -23,8 +23,8 @@ namespace Velrano.CommonUtilities.Net
         /// </summary>
         public event EventHandler<HttpRequestedEventArgs> OnRequested = (sender, e) => { };
         /// <summary>
-        /// Raised only when the responder throws something other than a cancellation; a failure
-        /// while waiting for a request is never reported here.
+        /// Raised when an OnRequested handler or the responder throws something other than a
+        /// cancellation, and when waiting for a request fails while the listener runs.
         /// </summary>
         public event EventHandler<ExceptionEventArgs> OnCommunicationError = (sender, e) => { };
 
@@ -101,9 +101,9 @@ namespace Velrano.CommonUtilities.Net
             this.httpListener.Start();
             this.listenerTask = Task.Run(async () =>
             {
-                // Any error from a single request, including the failure raised when Stop aborts a
-                // pending wait, is swallowed. The loop then leaves only through the cancellation
-                // check at its top.
+                // An error from a single request is reported, except the failure raised when Stop
+                // aborts a pending wait. The loop then leaves only through the cancellation check
+                // at its top.
                 while (true)
                 {
                     this.listenerCancllationTokenSource.Token.ThrowIfCancellationRequested();
@@ -111,6 +111,17 @@ namespace Velrano.CommonUtilities.Net
                     try
                     {
                         await this.ListenAndSendResponse(this.listenerCancllationTokenSource.Token).ConfigureAwait(false);
+                    }
+                    catch (Exception e) when (!this.listenerCancllationTokenSource.Token.IsCancellationRequested)
+                    {
+                        try
+                        {
+                            this.OnCommunicationError(this, new ExceptionEventArgs(e));
+                        }
+                        catch
+                        {
+                            // do nothing.
+                        }
                     }
                     catch (Exception)
                     {
@@ -160,12 +171,12 @@ namespace Velrano.CommonUtilities.Net
         {
             HttpListenerContext context = await this.httpListener.GetContextAsync().ConfigureAwait(false);
             var response = context.Response;
-            // OnRequested is raised before the responder runs. A handler that throws here escapes
-            // without closing the response, and the loop then swallows that exception.
-            this.OnRequested(this, new HttpRequestedEventArgs(context.Request));
-
             try
             {
+                // OnRequested is raised before the responder runs; an exception from either is
+                // reported below.
+                this.OnRequested(this, new HttpRequestedEventArgs(context.Request));
+
                 // The response is passed by ref so the responder may replace it; whatever it holds
                 // afterwards is the one that gets closed.
                 await this.ResponseSetter.SetResponse(this.prefixes, context.Request, ref response, token).ConfigureAwait(false);
@@ -174,10 +185,11 @@ namespace Velrano.CommonUtilities.Net
             {
                 this.OnCommunicationError(this, new ExceptionEventArgs(e));
             }
-
-            // Close runs after both success and a reported error, but not when a cancellation
-            // escapes.
-            response.Close();
+            finally
+            {
+                // Close runs however the request ended, so the client is never left waiting.
+                response.Close();
+            }
         }
 
         private void Dispose(bool disposing)
