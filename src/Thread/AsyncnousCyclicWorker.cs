@@ -210,10 +210,11 @@ namespace Velrano.CommonUtilities.Thread
                         {
                             await item.ExecuteAsync(token);
                         }
-                        catch (Exception ex)
+                        catch (Exception ex) when (!token.IsCancellationRequested)
                         {
                             // An error from one action is reported and the cycle moves on; it does
-                            // not stop the worker.
+                            // not stop the worker. Once Stop is called, the failure ends the cycle
+                            // unreported.
                             this.OnErrorOccured(this, new ExceptionEventArgs(ex));
                         }
                         finally
