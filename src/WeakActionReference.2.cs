@@ -22,12 +22,13 @@ namespace Velrano.CommonUtilities
         /// </summary>
         public void Execute(T parameter)
         {
-            // As in the base class, the call throws once the target has been collected or when the
-            // method is static.
+            // As in the base class, the target is read once and the call throws once it has been
+            // collected.
+            var target = this.Reference.Target;
             if (this.IsAlive == false)
                 throw new Exception();
             // The parameter is boxed into an argument array for the reflection call.
-            this.MethodInfo.Invoke(this.Reference.Target, new object[] { parameter });
+            this.MethodInfo.Invoke(target, new object[] { parameter });
         }
     }
 }

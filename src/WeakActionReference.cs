@@ -25,8 +25,8 @@ namespace Velrano.CommonUtilities
         /// <param name="method"></param>
         protected WeakActionReference(object target, MethodInfo method)
         {
-            // Only the target object is held weakly. For a static method the target is null, so
-            // IsAlive is false and Execute throws.
+            // Only the target object is held weakly. A static method has no target and stays
+            // alive.
             this.Reference = new WeakReference(target);
             this.MethodInfo = method;
         }
@@ -35,7 +35,7 @@ namespace Velrano.CommonUtilities
         /// <summary>
         /// 가져온 대상이 유효한 객체를 참조하는지 여부를 확인합니다.
         /// </summary>
-        public bool IsAlive => this.Reference.IsAlive;
+        public bool IsAlive => this.MethodInfo.IsStatic || this.Reference.IsAlive;
 
         /// <summary>
         /// 대상에 해당하는 <see cref="WeakReference"/> 클래스를 가져옵니다.
@@ -52,13 +52,15 @@ namespace Velrano.CommonUtilities
         /// </summary>
         public void Execute()
         {
+            // The target is read once and held, so it cannot be collected after the check.
+            var target = this.Reference.Target;
             // A collected target is reported with a plain Exception that has no message.
             if (this.IsAlive == false)
                 throw new Exception();
 
             // Exceptions thrown inside the method reach the caller wrapped in
             // TargetInvocationException.
-            this.MethodInfo.Invoke(this.Reference.Target, null);
+            this.MethodInfo.Invoke(target, null);
         }
     }
 }
