@@ -74,10 +74,11 @@ namespace Velrano.CommonUtilities
         public bool Remove(object item)
         {
             // The loop returns right after Remove, so modifying the list during foreach never
-            // reaches the next iteration. Only the first match is removed.
+            // reaches the next iteration. Only the first match is removed; null matches nothing,
+            // as in Contains, so a dead reference is not taken for it.
             foreach (WeakReference r in this.list)
             {
-                if (object.Equals(item, GetTarget(r)) == true)
+                if (item != null && object.Equals(item, GetTarget(r)) == true)
                 {
                     this.list.Remove(r);
                     return true;
