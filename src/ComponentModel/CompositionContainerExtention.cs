@@ -73,7 +73,19 @@ namespace Velrano.CommonUtilities.ComponentModel
 
             // ComponseablePartに変換されていない場合，？変換してインポート処理
             AttributedModelServices.AddPart(new CompositionBatch(), attributedPart);
-            AttributedModelServices.SatisfyImportsOnce(this.container, attributedPart);
+            try
+            {
+                AttributedModelServices.SatisfyImportsOnce(this.container, attributedPart);
+            }
+            catch
+            {
+                // A failed import is forgotten, so that a retry composes the object again.
+                lock (this.importedList)
+                {
+                    this.importedList.Remove(attributedPart);
+                }
+                throw;
+            }
         }
 
         #region IDisposable Support
@@ -134,6 +146,8 @@ namespace Velrano.CommonUtilities.ComponentModel
     {
         static CompositionContainerManager globalContainerManager;
 
+        static readonly object globalContainerLock = new object();
+
         /// <summary>
         /// コンポーネントのインポートを行います。
         /// </summary>
@@ -157,11 +171,15 @@ namespace Velrano.CommonUtilities.ComponentModel
 
         private static CompositionContainerManager GlobalContainerMaanger()
         {
-            if (globalContainerManager == null)
+            // One lock, so that callers on several threads at first use share one container.
+            lock (globalContainerLock)
             {
-                globalContainerManager = new CompositionContainerManager();
+                if (globalContainerManager == null)
+                {
+                    globalContainerManager = new CompositionContainerManager();
+                }
+                return globalContainerManager;
             }
-            return globalContainerManager;
         }
     }
 }
