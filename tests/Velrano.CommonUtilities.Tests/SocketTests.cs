@@ -116,6 +116,7 @@ namespace Velrano.CommonUtilities.Tests
                     Assert.Equal(string.Empty, await ReadAsync(client.GetStream(), 1));
                 }
                 failConnect = false;
+                Assert.True(Wait.Until(() => errors.Count == 2));
                 Assert.Equal("handler failed", errors.Last().Message);
                 using (var client = new TcpClient())
                 {
