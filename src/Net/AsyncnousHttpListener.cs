@@ -30,7 +30,7 @@ namespace Velrano.CommonUtilities.Net
 
         private readonly HttpListener httpListener;
         private readonly Uri[] prefixes;
-        private CancellationTokenSource listenerCancllationTokenSource;
+        private CancellationTokenSource listenerCancellationTokenSource;
         private Task listenerTask;
 
         private bool disposed;
@@ -82,10 +82,10 @@ namespace Velrano.CommonUtilities.Net
 
             // A new token source is made on every start because StopListening disposes the
             // previous one.
-            this.listenerCancllationTokenSource = new CancellationTokenSource();
+            this.listenerCancellationTokenSource = new CancellationTokenSource();
             // Stopping the listener is what unblocks a pending GetContextAsync; cancelling the
             // token alone would not end the wait.
-            this.listenerCancllationTokenSource.Token.Register(() =>
+            this.listenerCancellationTokenSource.Token.Register(() =>
             {
                 try
                 {
@@ -106,13 +106,13 @@ namespace Velrano.CommonUtilities.Net
                 // at its top.
                 while (true)
                 {
-                    this.listenerCancllationTokenSource.Token.ThrowIfCancellationRequested();
+                    this.listenerCancellationTokenSource.Token.ThrowIfCancellationRequested();
 
                     try
                     {
-                        await this.ListenAndSendResponse(this.listenerCancllationTokenSource.Token).ConfigureAwait(false);
+                        await this.ListenAndSendResponse(this.listenerCancellationTokenSource.Token).ConfigureAwait(false);
                     }
-                    catch (Exception e) when (!this.listenerCancllationTokenSource.Token.IsCancellationRequested)
+                    catch (Exception e) when (!this.listenerCancellationTokenSource.Token.IsCancellationRequested)
                     {
                         try
                         {
@@ -128,7 +128,7 @@ namespace Velrano.CommonUtilities.Net
                         // do nothing.
                     }
                 }
-            }, this.listenerCancllationTokenSource.Token);
+            }, this.listenerCancellationTokenSource.Token);
         }
 
         public void StopListening()
@@ -140,7 +140,7 @@ namespace Velrano.CommonUtilities.Net
 
             // Cancel fires the registered Stop callback synchronously, so the pending accept fails
             // before Wait is reached.
-            this.listenerCancllationTokenSource.Cancel();
+            this.listenerCancellationTokenSource.Cancel();
             try
             {
                 // The task ends in the Canceled state, which surfaces here wrapped in an
@@ -161,8 +161,8 @@ namespace Velrano.CommonUtilities.Net
             }
             finally
             {
-                this.listenerCancllationTokenSource.Dispose();
-                this.listenerCancllationTokenSource = null;
+                this.listenerCancellationTokenSource.Dispose();
+                this.listenerCancellationTokenSource = null;
                 this.listenerTask = null;
             }
         }

@@ -90,7 +90,7 @@ namespace Velrano.CommonUtilities.Thread
         /// next cycle, so the actions list is changed only by the cycle thread.
         /// </summary>
         private readonly List<AsyncnousActionInfo> registrationWaitings = new List<AsyncnousActionInfo>();
-        private readonly List<Guid> unrgsitrationWaitings = new List<Guid>();
+        private readonly List<Guid> unregistrationWaitings = new List<Guid>();
 
         private readonly ExclusingActionHelper exclusingActionHelper = new ExclusingActionHelper();
 
@@ -179,7 +179,7 @@ namespace Velrano.CommonUtilities.Thread
         {
             this.exclusingActionHelper.LockForWrite(() =>
             {
-                this.unrgsitrationWaitings.Add(id);
+                this.unregistrationWaitings.Add(id);
             });
         }
 
@@ -247,9 +247,9 @@ namespace Velrano.CommonUtilities.Thread
                 // The actions list, which only the cycle thread uses, is changed under the same
                 // write lock that clears the waiting lists, so nothing queued meanwhile is lost.
                 this.actions.AddRange(this.registrationWaitings);
-                this.actions.RemoveAll(item => this.unrgsitrationWaitings.Contains(item.Id));
+                this.actions.RemoveAll(item => this.unregistrationWaitings.Contains(item.Id));
                 this.registrationWaitings.Clear();
-                this.unrgsitrationWaitings.Clear();
+                this.unregistrationWaitings.Clear();
             });
         }
     }

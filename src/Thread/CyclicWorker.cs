@@ -82,7 +82,7 @@ namespace Velrano.CommonUtilities.Thread
         /// </summary>
         private readonly List<ActionInfo> actions = new List<ActionInfo>();
         private readonly List<ActionInfo> registrationWaitings = new List<ActionInfo>();
-        private readonly List<Guid> unrgsitrationWaitings = new List<Guid>();
+        private readonly List<Guid> unregistrationWaitings = new List<Guid>();
 
         private readonly ExclusingActionHelper exclusingActionHelper = new ExclusingActionHelper();
 
@@ -172,7 +172,7 @@ namespace Velrano.CommonUtilities.Thread
         {
             this.exclusingActionHelper.LockForWrite(() =>
             {
-                this.unrgsitrationWaitings.Add(id);
+                this.unregistrationWaitings.Add(id);
             });
         }
 
@@ -239,9 +239,9 @@ namespace Velrano.CommonUtilities.Thread
                 // The registration lists are applied and cleared under one write lock, so nothing
                 // queued meanwhile is lost; the cycle thread alone changes actions.
                 this.actions.AddRange(this.registrationWaitings);
-                this.actions.RemoveAll(item => this.unrgsitrationWaitings.Contains(item.Id));
+                this.actions.RemoveAll(item => this.unregistrationWaitings.Contains(item.Id));
                 this.registrationWaitings.Clear();
-                this.unrgsitrationWaitings.Clear();
+                this.unregistrationWaitings.Clear();
             });
         }
     }

@@ -19,7 +19,7 @@ namespace Velrano.CommonUtilities.Net.Socket
         /// </summary>
         private const int MaxLoopCount = 200;
         private readonly TcpListener tcpListener;
-        private CancellationTokenSource listenerCancllationTokenSource;
+        private CancellationTokenSource listenerCancellationTokenSource;
         private Task listenerTask;
 
         private bool disposed;
@@ -83,8 +83,8 @@ namespace Velrano.CommonUtilities.Net.Socket
                 throw new Exception("Server is already runnning.");
             }
 
-            this.listenerCancllationTokenSource = new CancellationTokenSource();
-            this.listenerCancllationTokenSource.Token.Register(
+            this.listenerCancellationTokenSource = new CancellationTokenSource();
+            this.listenerCancellationTokenSource.Token.Register(
                 () =>
                 {
                     try
@@ -105,7 +105,7 @@ namespace Velrano.CommonUtilities.Net.Socket
             {
                 while (true)
                 {
-                    this.listenerCancllationTokenSource.Token.ThrowIfCancellationRequested();
+                    this.listenerCancellationTokenSource.Token.ThrowIfCancellationRequested();
 
                     TcpClient client = null;
                     try
@@ -117,16 +117,16 @@ namespace Velrano.CommonUtilities.Net.Socket
                         // connectedの実態を接続側のポートに変更（localEndPoint.Portは可変でないので...）。
                         this.OnConnected(this, connectedEventArgs);
                         // Note: 接続元クライアント毎に応答を投げる。
-                        this.ListenAsync(client, this.listenerCancllationTokenSource.Token).ConfigureAwait(false);
+                        this.ListenAsync(client, this.listenerCancellationTokenSource.Token).ConfigureAwait(false);
                     }
-                    catch (Exception e) when (!this.listenerCancllationTokenSource.Token.IsCancellationRequested)
+                    catch (Exception e) when (!this.listenerCancellationTokenSource.Token.IsCancellationRequested)
                     {
                         if (client != null)
                             this.SafeDisposeClient(client);
                         this.OnCommunicationError(this, new ExceptionEventArgs(e));
                     }
                 }
-            }, this.listenerCancllationTokenSource.Token);
+            }, this.listenerCancellationTokenSource.Token);
         }
 
         /// <summary>
@@ -140,7 +140,7 @@ namespace Velrano.CommonUtilities.Net.Socket
                 return;
             }
 
-            this.listenerCancllationTokenSource.Cancel();
+            this.listenerCancellationTokenSource.Cancel();
             try
             {
                 this.listenerTask.Wait();
@@ -159,8 +159,8 @@ namespace Velrano.CommonUtilities.Net.Socket
             }
             finally
             {
-                this.listenerCancllationTokenSource.Dispose();
-                this.listenerCancllationTokenSource = null;
+                this.listenerCancellationTokenSource.Dispose();
+                this.listenerCancellationTokenSource = null;
                 this.listenerTask = null;
             }
         }

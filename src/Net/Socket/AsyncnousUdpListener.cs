@@ -16,7 +16,7 @@ namespace Velrano.CommonUtilities.Net.Socket
     {
         private const int MaxLoopCount = 200;
         private System.Net.Sockets.UdpClient udpClient;
-        private CancellationTokenSource listenerCancllationTokenSource;
+        private CancellationTokenSource listenerCancellationTokenSource;
         private Task listenerTask;
         private bool disposed;
 
@@ -68,15 +68,15 @@ namespace Velrano.CommonUtilities.Net.Socket
             this.SafeCloseClient();
 
             this.udpClient = new System.Net.Sockets.UdpClient(this.LocalEndPoint);
-            this.listenerCancllationTokenSource = new CancellationTokenSource();
+            this.listenerCancellationTokenSource = new CancellationTokenSource();
             // Cancelling closes the socket, which ends a pending receive or send so the loop can
             // reach its cancellation check.
-            this.listenerCancllationTokenSource.Token.Register(() =>
+            this.listenerCancellationTokenSource.Token.Register(() =>
             {
                 this.SafeCloseClient();
             });
             // The task is kept so IsRunning and StopListening can follow the loop.
-            this.listenerTask = this.ReceiveAndSendAsync(this.listenerCancllationTokenSource.Token);
+            this.listenerTask = this.ReceiveAndSendAsync(this.listenerCancellationTokenSource.Token);
         }
 
         /// <summary>
@@ -88,7 +88,7 @@ namespace Velrano.CommonUtilities.Net.Socket
 
             // Cancel before waiting: the loop ends only through cancellation, so waiting without
             // cancelling would block forever.
-            this.listenerCancllationTokenSource.Cancel();
+            this.listenerCancellationTokenSource.Cancel();
             try
             {
                 // Cancellation surfaces as exceptions from Wait; they are swallowed because
@@ -100,11 +100,11 @@ namespace Velrano.CommonUtilities.Net.Socket
             catch (AggregateException) { }
             finally
             {
-                this.listenerCancllationTokenSource.Dispose();
+                this.listenerCancellationTokenSource.Dispose();
                 this.listenerTask.Dispose();
 
                 // Clearing both fields makes IsRunning false and lets StartListening run again.
-                this.listenerCancllationTokenSource = null;
+                this.listenerCancellationTokenSource = null;
                 this.listenerTask = null;
             }
         }
