@@ -71,7 +71,7 @@ namespace Velrano.CommonUtilities.ComponentModel
                 return;
             }
 
-            // ComponseablePartに変換されていない場合，？変換してインポート処理
+            // ComposablePartに変換されていない場合，？変換してインポート処理
             AttributedModelServices.AddPart(new CompositionBatch(), attributedPart);
             try
             {
@@ -156,8 +156,7 @@ namespace Velrano.CommonUtilities.ComponentModel
         {
             // The container is created lazily on first use; after DisposeContainer the next call
             // creates a new one.
-            var container = GlobalContainerMaanger();
-            container?.SatisfyImports(attributedPart);
+            GlobalContainerManager().SatisfyImports(attributedPart);
         }
 
         /// <summary>
@@ -169,7 +168,7 @@ namespace Velrano.CommonUtilities.ComponentModel
             globalContainerManager = null;
         }
 
-        private static CompositionContainerManager GlobalContainerMaanger()
+        private static CompositionContainerManager GlobalContainerManager()
         {
             // One lock, so that callers on several threads at first use share one container.
             lock (globalContainerLock)
