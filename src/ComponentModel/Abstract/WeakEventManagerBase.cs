@@ -35,7 +35,7 @@ namespace Velrano.CommonUtilities.ComponentModel.Abstract
         protected abstract void UnregisterEvent(TSource source);
 
         /// <inheritDoc/>
-        public virtual void AddWeakReceiver(TSource source, Design.Velrano.ComponentModal.IWeakEventReceiver<TEventArgs> listener)
+        public virtual void AddWeakReceiver(TSource source, IWeakEventReceiver<TEventArgs> listener)
         {
             source = source ?? throw new ArgumentNullException(nameof(source));
             listener = listener ?? throw new ArgumentNullException(nameof(listener));
@@ -44,7 +44,7 @@ namespace Velrano.CommonUtilities.ComponentModel.Abstract
             // only live entries.
             UpdateMap();
 
-            KeyValuePair<WeakReference<TSource>, List<WeakReference<IWeakEventReceiver<TEventArgs>>>> pair = GetKeyValuePair(source);
+            var pair = GetKeyValuePair(source);
             pair.Value.Add(new WeakReference<IWeakEventReceiver<TEventArgs>>(listener));
 
             // The source event is hooked only for the first receiver, so one source event call
@@ -54,17 +54,17 @@ namespace Velrano.CommonUtilities.ComponentModel.Abstract
         }
 
         /// <inheritDoc/>
-        public virtual void RemoveWeakReceiver(TSource source, Design.Velrano.ComponentModal.IWeakEventReceiver<TEventArgs> listener)
+        public virtual void RemoveWeakReceiver(TSource source, IWeakEventReceiver<TEventArgs> listener)
         {
             source = source ?? throw new ArgumentNullException(nameof(source));
             listener = listener ?? throw new ArgumentNullException(nameof(listener));
 
             UpdateMap();
 
-            KeyValuePair<WeakReference<TSource>, List<WeakReference<IWeakEventReceiver<TEventArgs>>>> pair = GetKeyValuePair(source);
+            var pair = GetKeyValuePair(source);
             // Removes every registration of this listener, so adding it twice and removing it once
             // leaves none.
-            pair.Value.RemoveAll((WeakReference<IWeakEventReceiver<TEventArgs>> reference) => reference.Target() == listener);
+            pair.Value.RemoveAll(reference => reference.Target() == listener);
             // Reaching zero here also happens when the listener was never registered, so the event
             // is unhooked for a source that may have had none.
             if (pair.Value.Count == 0)
@@ -84,12 +84,12 @@ namespace Velrano.CommonUtilities.ComponentModel.Abstract
             if (!(sender is TSource source))
                 return;
 
-            KeyValuePair<WeakReference<TSource>, List<WeakReference<IWeakEventReceiver<TEventArgs>>>> pair = GetKeyValuePair(source);
+            var pair = GetKeyValuePair(source);
             // A copy is walked, so a receiver may add or remove receivers from its handler.
-            foreach (var listenerReference in pair.Value.ToList())
+            foreach (var receiverReference in pair.Value.ToList())
             {
                 // A receiver collected since the last cleanup yields null and is skipped.
-                listenerReference.Target()?.ReceiveEvent(sender, eventArgs);
+                receiverReference.Target()?.ReceiveEvent(sender, eventArgs);
             }
         }
 
@@ -99,16 +99,16 @@ namespace Velrano.CommonUtilities.ComponentModel.Abstract
             {
                 // The dead keys are copied with ToList before removal, because removing from the
                 // dictionary while enumerating it would throw.
-                foreach (KeyValuePair<WeakReference<TSource>, List<WeakReference<IWeakEventReceiver<TEventArgs>>>> source in ListenerMap.Where((KeyValuePair<WeakReference<TSource>, List<WeakReference<IWeakEventReceiver<TEventArgs>>>> pair) => !pair.Key.IsAlive()).ToList())
+                foreach (var entry in ListenerMap.Where(pair => !pair.Key.IsAlive()).ToList())
                 {
-                    ListenerMap.Remove(source.Key);
+                    ListenerMap.Remove(entry.Key);
                 }
 
-                foreach (KeyValuePair<WeakReference<TSource>, List<WeakReference<IWeakEventReceiver<TEventArgs>>>> item in ListenerMap)
+                foreach (var item in ListenerMap)
                 {
                     // A live source whose receivers were all collected is unhooked, so the next
                     // receiver hooks it once.
-                    if (item.Value.RemoveAll((WeakReference<IWeakEventReceiver<TEventArgs>> listener) => !listener.IsAlive()) > 0 && item.Value.Count == 0 && item.Key.TryGetTarget(out TSource liveSource))
+                    if (item.Value.RemoveAll(receiver => !receiver.IsAlive()) > 0 && item.Value.Count == 0 && item.Key.TryGetTarget(out TSource liveSource))
                         UnregisterEvent(liveSource);
                 }
             });
@@ -120,14 +120,14 @@ namespace Velrano.CommonUtilities.ComponentModel.Abstract
         /// </summary>
         private KeyValuePair<WeakReference<TSource>, List<WeakReference<IWeakEventReceiver<TEventArgs>>>> GetKeyValuePair(TSource source)
         {
-            KeyValuePair<WeakReference<TSource>, List<WeakReference<IWeakEventReceiver<TEventArgs>>>> keyValuePair = default(KeyValuePair<WeakReference<TSource>, List<WeakReference<IWeakEventReceiver<TEventArgs>>>>);
+            KeyValuePair<WeakReference<TSource>, List<WeakReference<IWeakEventReceiver<TEventArgs>>>> keyValuePair = default;
             UpdateMap();
             bool found = false;
             // Identity is checked with IsTarget on each weak key, making lookup linear in the
             // number of tracked sources.
             exclusingActionHelper.LockForRead(delegate
             {
-                foreach (KeyValuePair<WeakReference<TSource>, List<WeakReference<IWeakEventReceiver<TEventArgs>>>> item in ListenerMap)
+                foreach (var item in ListenerMap)
                 {
                     if (item.Key.IsTarget(source))
                     {
