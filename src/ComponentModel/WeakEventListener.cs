@@ -21,7 +21,7 @@ namespace Velrano.CommonUtilities.ComponentModel
         /// <summary>
         /// イベントリスナー
         /// </summary>
-        private readonly WeakEventReceiver<TEventArgs> weakEventListener;
+        private readonly WeakEventReceiver<TEventArgs> weakEventReceiver;
 
         /// <summary>
         /// イベントマネージャー
@@ -43,7 +43,7 @@ namespace Velrano.CommonUtilities.ComponentModel
         protected WeakEventListener(TSource source)
         {
             this.source = source;
-            this.weakEventListener = new WeakEventReceiver<TEventArgs>(this.ReceiveNotified);
+            this.weakEventReceiver = new WeakEventReceiver<TEventArgs>(this.ReceiveNotified);
 
             // コンポーネントコンナテーの引数はEventManagerのプロパティインポートで行う
             GlobalCompositionContainerManager.SatisfyImports(this);
@@ -117,7 +117,7 @@ namespace Velrano.CommonUtilities.ComponentModel
             }
 
             // Registers with the manager once; repeated Start calls do nothing until Stop.
-            this.eventManager.AddWeakReceiver(this.source, this.weakEventListener);
+            this.eventManager.AddWeakReceiver(this.source, this.weakEventReceiver);
             this.isStart = true;
         }
 
@@ -132,7 +132,7 @@ namespace Velrano.CommonUtilities.ComponentModel
             }
 
             // The same receiver instance passed to AddWeakReceiver is needed to remove it.
-            this.eventManager.RemoveWeakReceiver(this.source, this.weakEventListener);
+            this.eventManager.RemoveWeakReceiver(this.source, this.weakEventReceiver);
             this.isStart = false;
         }
 
