@@ -159,10 +159,8 @@ namespace Velrano.CommonUtilities.Net.Socket
                         }
 
                         // 応答
-                        var localResponseMaker = this.ResponseMaker;
-
                         // A false return means this datagram gets no reply.
-                        if (!localResponseMaker.MakeResponse(remote, takedBuf, out var responseData))
+                        if (!this.ResponseMaker.MakeResponse(remote, takedBuf, out var responseData))
                         {
                             continue;
                         }
