@@ -19,9 +19,6 @@ namespace Velrano.CommonUtilities
             // bit; for example 0x05 gives true, false, true, then five false.
             bool[] bits = new bool[8];
 
-            // The loop below sets index 0 again, so this line has no effect on the result.
-            bits[0] = (source & 0x01) == 0x01 ? true : false;
-
             for (int i = 0; i < 8; i++)
                 bits[i] = (source & (0x01 << i)) == (0x01 << i) ? true : false;
 
