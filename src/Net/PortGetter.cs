@@ -46,7 +46,6 @@ namespace Velrano.CommonUtilities.Net
 
         #endregion
 
-        #region Old Working.
         /// <summary>
         /// Try to get available tcp port.
         /// </summary>
@@ -180,8 +179,6 @@ namespace Velrano.CommonUtilities.Net
                 target.Remove(removeTarget.Key);
             }
         }
-
-        #endregion
     }
 
     internal static class ReservedPortNumberPairExt
