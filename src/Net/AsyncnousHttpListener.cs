@@ -114,14 +114,7 @@ namespace Velrano.CommonUtilities.Net
                     }
                     catch (Exception e) when (!this.listenerCancellationTokenSource.Token.IsCancellationRequested)
                     {
-                        try
-                        {
-                            this.OnCommunicationError(this, new ExceptionEventArgs(e));
-                        }
-                        catch
-                        {
-                            // do nothing.
-                        }
+                        this.ReportCommunicationError(e);
                     }
                     catch (Exception)
                     {
@@ -183,12 +176,27 @@ namespace Velrano.CommonUtilities.Net
             }
             catch (Exception e) when (!(e is TaskCanceledException || e is OperationCanceledException))
             {
-                this.OnCommunicationError(this, new ExceptionEventArgs(e));
+                this.ReportCommunicationError(e);
             }
             finally
             {
                 // Close runs however the request ended, so the client is never left waiting.
                 response.Close();
+            }
+        }
+
+        /// <summary>
+        /// A throwing error handler can't end the loop, nor is it handed its own exception again.
+        /// </summary>
+        private void ReportCommunicationError(Exception e)
+        {
+            try
+            {
+                this.OnCommunicationError(this, new ExceptionEventArgs(e));
+            }
+            catch
+            {
+                // do nothing.
             }
         }
 

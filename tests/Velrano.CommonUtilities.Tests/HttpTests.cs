@@ -38,6 +38,7 @@ namespace Velrano.CommonUtilities.Tests
             {
                 listener.OnRequested += (sender, e) => requested.Enqueue(e.Request.Url.PathAndQuery);
                 listener.OnCommunicationError += (sender, e) => errors.Enqueue(e.Exception);
+                listener.OnCommunicationError += (sender, e) => throw new InvalidOperationException("error handler failed");
                 listener.StartListening();
                 Assert.True(listener.IsRunning);
 
@@ -52,6 +53,7 @@ namespace Velrano.CommonUtilities.Tests
 
                 listener.StopListening();
                 Assert.False(listener.IsRunning);
+                Assert.Single(errors);
                 await Assert.ThrowsAsync<HttpRequestException>(() => client.GetAsync(prefix));
             }
         }
